@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 
@@ -15,5 +18,16 @@ namespace Calrotor.MobileBridge.WebService
             thr.Start();
             return thr;
         }    
+
+        // The first IPv4 address of a running, non-loopback interface of this machine; null when there is none.
+        public static string GetIPAddress()
+        {
+            var address = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(nic => nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
+                .Select(unicast => unicast.Address)
+                .FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
+            return address == null ? null : address.ToString();
+        }
     }
 }

@@ -29,12 +29,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _alarmRepository = alarmRepository;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/")]
         public void GetAlarmsRoot()
         {
             RedirectToTodays();
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/today")]
         public void GetAlarmsToday()
         {
@@ -46,6 +48,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return ResourceUris.AlarmsOnDate(date);
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}")]
         public AlarmDTO[] AllOnDate(string year, string month, string day)
         {
@@ -83,12 +86,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return ExtensionsHelper.HasClaim(ruleId.ToString(), claim => true, "http://schemas.ixtano.com/claims/rule"); 
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}/{id}")]
         public AlarmDTO SpecificAlarm(string year, string month, string day, string id)
         {
             return FromAlarm(year, month, day, id, alarm => alarm.ToAlarmDTO());
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}/{id}/thumbnail")]
         public Stream AlarmThumbnail(string year, string month, string day, string id)
         {
@@ -109,12 +114,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 });
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}/{id}/comment")]
         public Stream GetAlarmComment(string year, string month, string day, string id)
         {
             return FromAlarm(year, month, day, id, alarm => ResourceHelpers.ReturnPlainText(alarm.Comment));
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{year}/{month}/{day}/{id}/comment", BodyStyle = WebMessageBodyStyle.Bare)]
         public void SetAlarmComment(string year, string month, string day, string id, Stream commentStream)
         {
@@ -129,6 +136,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 });
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}/{id}/acknowledgement")]
         public AcknowledgementDTO GetAlarmAcknowledgement(string year, string month, string day, string id)
         {
@@ -142,6 +150,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 });
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{year}/{month}/{day}/{id}/acknowledgement")]
         public void SetAlarmAcknowledgement(string year, string month, string day, string id, AcknowledgementDTO acknowledgement)
         {
@@ -162,6 +171,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             });
         }
 
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/{year}/{month}/{day}/{id}/view", BodyStyle = WebMessageBodyStyle.Bare)]
         public void MarkViewed(string year, string month, string day, string id)
         {
@@ -172,6 +182,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 });
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "{cameraId}/{policyId}/{alarmText1}/{alarmText2}/trigger", BodyStyle = WebMessageBodyStyle.Bare)]
         public void TriggerAlarm(string cameraId, string policyId, string alarmText1, string alarmText2)
         {

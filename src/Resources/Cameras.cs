@@ -33,6 +33,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
                               : Utils.GetIPAddress();
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "")]
         public CameraDTO[] GetAll() {
             if (!Root.IsAuthorizedClient) return new CameraDTO[0];
@@ -49,6 +50,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             return cameras;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/withRights")]
         public ExtendedCameraDTO[] GetAllWithRights() {
             var cameras = _cameraRepository
@@ -79,6 +81,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             }
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}")]
         public CameraDTO GetById(string id) {
             try {
@@ -90,6 +93,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             }
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/thumbnail", BodyStyle = WebMessageBodyStyle.Bare)]
         public Stream GetThumbnailForCamera(string id) {
             return GetTimestampedImageCore(id, GetCameraThumbnail);
@@ -122,11 +126,13 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             return image.ToJpegStream(preferredSize);
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/footage/live")]
         public Stream GetLiveFootage(string id) {
             return FromCamera(id, GetLiveFootage);
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/image")]
         public Stream GetLiveImage(string id) {
             DateTimeOffset timestamp;
@@ -182,6 +188,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             return GetVideoStream(settings => camera.GetLiveVideo(settings), camera.HasListenToCameraRight());
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/footage/{year}/{month}/{day}/{hour}/{minute}/{second}/{ms}")]
         public Stream GetHistoricFootage(string id, string year, string month, string day, string hour, string minute, string second, string ms) {
             try {
@@ -252,11 +259,13 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             return func(settings);
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/location")]
         public AbsoluteLocation GetCurrentLocation(string id) {
             throw new WebFaultException<string>("Not Implemented", HttpStatusCode.NotImplemented);
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{id}/location", Method = "POST")]
         public void SetRelativeLocation(string id, Vector3D delta) {
             WithCamera(id, camera => {
@@ -270,6 +279,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             });
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{id}/location", Method = "PUT")]
         public void SetAbsoluteLocation(string id, Vector3D absolute) {
             WithCamera(id, camera => {
@@ -283,6 +293,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             });
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/locationPresets")]
         public LocationPresetDTO[] GetLocations(string id) {
             return FromCamera(id, camera => camera.LocationPresets.Select(preset => preset.ToDTO(camera)).ToArray());
@@ -314,6 +325,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
 
         #region Access Authorization Methods
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/liveFootageRight")]
         public void EnsureLiveFootageRight(string id) {
             WithCamera(id, camera => {
@@ -322,6 +334,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             });
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/historicFootageRight")]
         public void EnsureHistoricFootageRight(string id) {
             WithCamera(id, camera => {
@@ -330,6 +343,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             });
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}/ptzPresetsRight")]
         public void EnsurePTZPresetsRight(string id) {
             WithCamera(id, camera => {

@@ -21,6 +21,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _carouselRepository = carouselRepository;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "")]
         public CarouselDTO[] GetAll()
         {

@@ -23,6 +23,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _dioRepository = dioRepository;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "")]
         public DioDTO[] GetAllDigitalIO()
         {
@@ -50,12 +51,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{id}/activate", Method = "POST")]
         public void ActivateDigitalIO(string id)
         {
             ChangeDigitalIOState(id, o => o.Activate());
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{id}/deactivate", Method = "POST")]
         public void DeactivateDigitalIO(string id)
         {

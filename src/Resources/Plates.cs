@@ -28,6 +28,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _plateRepository = plateRepository;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/today")]
         public void GetToday()
         {
@@ -39,6 +40,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return ResourceUris.PlatesOnDate(date);
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{year}/{month}/{day}")]
         public PlateLogDTO[] AllOnDate(string year, string month, string day)
         {
@@ -58,6 +60,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return r;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/regions")]
         public PlateRegionDTO[] GetPlateRegions()
         {
@@ -70,6 +73,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return returnSet.ToArray();
         }
 
+        [OperationContract]
         [WebGet(UriTemplate="")]
         public PlateDTO[] GetDetailedLicensePlateData()
         {
@@ -91,6 +95,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return returnSet.ToArray();
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{plateId}/{plateNumber}/{description}/{regionId}")]
         public void SaveLicensePlate(string plateId, string plateNumber, string description, string regionId)
         {
@@ -98,12 +103,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _plateRepository.SaveLicensePlate(id, plateNumber, 0, 0, description, int.Parse(regionId));
         }
 
+        [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "/{plateId}")]
         public void DeleteLicensePlate(string plateId)
         {
             _plateRepository.DeleteLicensePlate(new Guid(plateId));
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/list")]
         public PlateListDTO[] GetLicensePlateLists()
         {
@@ -116,24 +123,28 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return returnSet.ToArray();
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/list/{listName}")]
         public int AddLicensePlateList(string listName)
         {
             return _plateRepository.AddLicensePlateList(listName);
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/list/{listId}/{listName}")]
         public void SaveLicensePlateList(string listId, string listName)
         {
             _plateRepository.SaveLicensePlateList(int.Parse(listId), listName);
         }
 
+        [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "/list/{listId}")]
         public void DeleteLicensePlateList(string listId)
         {
             _plateRepository.DeleteLicensePlateList(int.Parse(listId));
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/list/{plateId}")]
         public PlateToPlateListDTO[] GetLicensePlateListsForPlate(string plateId)
         {
@@ -146,18 +157,21 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return returnSet.ToArray();
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/list/{plateId}/{listId}/{startTime}/{endTime}")]
         public void AssignLicensePlateToList(string plateId, string listId, string startTime, string endTime)
         {
             _plateRepository.AssignLicensePlateToList(new Guid(plateId), int.Parse(listId), long.Parse(startTime), long.Parse(endTime));
         }
 
+        [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "/list/{plateId}/{listId}")]
         public void RemoveLicensePlateFromList(string plateId, string listId)
         {
             _plateRepository.RemoveLicensePlateFromList(new Guid(plateId), int.Parse(listId));
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/list/{plateNumber}/{regionId}/{listIds}/{detectedTime}")]
         public bool IsPlateInLists(string plateNumber, string regionId, string listIds, string detectedTime)
         {

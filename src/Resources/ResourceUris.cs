@@ -169,7 +169,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// <summary>
         /// Gets a specific camera.
         /// </summary>
-        public static string Camera(string id)
+        public static string Camera(this string id)
         {
             return CameraLink(id, "/{id}");
         }
@@ -182,7 +182,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// <summary>
         /// Gets the latest thumbnail for a camera.
         /// </summary>
-        public static string CameraThumbnail(string id)
+        public static string CameraThumbnail(this string id)
         {
             return CameraLink(id, CameraThumbnailTemplate);
         }
@@ -190,12 +190,12 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// <summary>
         /// Gets the live footage for a camera.
         /// </summary>
-        public static string CameraLiveFootage(string id)
+        public static string CameraLiveFootage(this string id)
         {
             return CameraLink(id, CameraLiveFootageTemplate);
         }
 
-        public static string CameraHistoricFootage(string id)
+        public static string CameraHistoricFootage(this string id)
         {
             return CameraLink(id, CameraHistoricFootageTemplate);
         }
@@ -208,7 +208,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// <summary>
         /// Gets the location of a camera.
         /// </summary>
-        public static string CameraLocation(string id)
+        public static string CameraLocation(this string id)
         {
             return CameraLink(id, CameraLocationTemplate);
         }
@@ -216,7 +216,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// <summary>
         /// Gets the PTZ presets for a camera.
         /// </summary>
-        public static string CameraLocationPresets(string id)
+        public static string CameraLocationPresets(this string id)
         {
             return CameraLink(id, CameraLocationPresetsTemplate);
         }

@@ -145,6 +145,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             }
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/")]
         public ServerInformation GetServerInformation()
         {
@@ -155,6 +156,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return serverInformation;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/servers")]
         public ServerInfo[] GetServers()
         {
@@ -167,6 +169,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return farmRepository.GetServerList();
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/isSupported/{feature}")]
         public bool IsSupported(string feature)
         {

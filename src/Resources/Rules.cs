@@ -36,6 +36,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// Gets a list of all Rules.
         /// </summary>
         /// <returns>all rules</returns>
+        [OperationContract]
         [WebGet(UriTemplate = "")]
         public RuleDTO[] GetAllRules()
         {
@@ -68,6 +69,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// Activates the rule
         /// </summary>
         /// <param name="id"></param>
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{id}/activate", Method = "POST")]
         public void ActivateRule(string id)
         {
@@ -78,6 +80,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         /// Deactivates the rule
         /// </summary>
         /// <param name="id"></param>
+        [OperationContract]
         [WebInvoke(UriTemplate="/{id}/deactivate", Method="POST")]
         public void DeactivateRule(string id)
         {

@@ -28,6 +28,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _farm = farm;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = ResourceUris.ServerFarmExportVideoRight)]
         public void EnsureVideoExportRight()
         {

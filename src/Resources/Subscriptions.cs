@@ -29,6 +29,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             _subscriptionHandlers = new List<ISubscriptionHandler>(subscriptionHandlers);
         }
 
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "")]
         public void CreateSubscription(SubscriptionDTO req)
         {
@@ -122,6 +123,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             return ident == null ? "Unknown User" : ident.Name;
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{id}")]
         public void UpdateSubscription(string id, SubscriptionDTO req)
         {
@@ -139,6 +141,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             }
         }
 
+        [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "/{id}")]
         public void DeleteSubscription(string id)
         {

@@ -18,6 +18,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             this._thinClientUpdater = thinClientUpdater;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "/{id}")]
         public bool InVideoWall(string id) {
             if (!Root.IsAuthorizedClient) return false;
@@ -25,6 +26,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             return _thinClientUpdater.InVideoWall(id);
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{id}/connectionStatus")]
         public void ConnectionStatus(string id) {
             var body     = OperationContext.Current.RequestContext.RequestMessage.GetBody<byte[]>();
@@ -32,6 +34,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             _thinClientUpdater.SetThinClientConnectionStatus(id, status);
         }
 
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{id}/viewChanged")]
         public void ViewChanged(string id) {
             _thinClientUpdater.NotifyThinClientUpdated(id);

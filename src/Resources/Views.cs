@@ -17,6 +17,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
             _viewRepository = viewRepository;
         }
 
+        [OperationContract]
         [WebGet(UriTemplate = "")]
         public DTO.ViewDTO[] GetAll()
         {
