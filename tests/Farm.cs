@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Calrotor.MobileBridge.CalrotorAdapter;
+using Calrotor.MobileBridge.ServerAdapter;
+using Calrotor.MobileBridge.Stubs;
+using Calrotor.MobileBridge.WebService.Authorization;
+
+namespace Calrotor.MobileBridge.WebService.Tests
+{
+  /// <summary>
+  /// The program as its start joins it, on a free loopback port, over the farm's stand-in and its data file.
+  /// </summary>
+  public sealed class Farm : IDisposable
+  {
+    public const string Chief = "chief.admin";
+    public const string Guard = "night.guard";
+    public const string NoRights = "no.rights";
+    public const string Entrance = "6f1c2a9e-0d3b-4a57-9b8e-1c2d3e4f5a61";
+    public const string Parking = "8a2b3c4d-5e6f-4a7b-8c9d-0e1f2a3b4c52";
+
+    private IServiceActivator _activator;
+    private EventServer.EventServer _eventServer;
+
+    static Farm()
+    {
+      ThreadPool.SetMinThreads(64, 64);
+    }
+
+    public Farm(string readsFile = null)
+    {
+      Container = new ServerDependencyContainer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "farm.xml"), readsFile);
+      Port = FreePort();
+      BaseUri = new Uri(string.Format("http://localhost:{0}/", Port));
+      Factory = new ServiceActivatorFactory(BaseUri, Container, new ISubscriptionHandler[] { Push }, null, "192.0.2.10", new VideoProxy(Port + 2)) { MaximumNumberOfResults = 3 };
+    }
+
+    public ServerDependencyContainer Container { get; private set; }
+    public ServiceActivatorFactory Factory { get; private set; }
+    public PushNotificationService Push = new PushNotificationService("push");
+    public int Port { get; private set; }
+    public Uri BaseUri { get; private set; }
+
+    /// <summary>A manager over the program's container, but behind a licence that grants.</summary>
+    public AuthorizationManager LicensedManager()
+    {
+      var c = Container;
+      return new AuthorizationManager(new UnrestricedLicense(), c.Farm, c.FarmClaimResolver, c.CameraRepository, c.CameraClaimResolver,
+        c.DioRepository, c.DioClaimResolver, c.RuleRepository, c.RuleClaimResolver, c.AlarmClaimResolver, c.SessionContextModifier);
+    }
+
+    public Farm StartWeb()
+    {
+      _activator = Factory.Create();
+      _activator.Start();
+      return this;
+    }
+
+    /// <summary>The event server as the start builds it, with the given manager (the program's own by default).</summary>
+    public Farm StartEvents(AuthorizationManager manager = null)
+    {
+      _eventServer = new EventServer.EventServer(Port + 1, Factory.Authenticator, manager ?? Factory.CreateAuthorizationManager(), Container, Factory.SSL, null);
+      _eventServer.Start();
+      return this;
+    }
+
+    public HttpClient Client()
+    {
+      var client = new HttpClient { BaseAddress = BaseUri, Timeout = TimeSpan.FromSeconds(30) };
+      client.DefaultRequestHeaders.UserAgent.ParseAdd("TestAgent");
+      return client;
+    }
+
+    public EventClient ConnectEvents()
+    {
+      return new EventClient(Port + 1);
+    }
+
+    public void Dispose()
+    {
+      if (_eventServer != null) _eventServer.Stop();
+      if (_activator != null) _activator.Stop();
+      AuthorizationManager.ClearUser();
+    }
+
+    private static int FreePort()
+    {
+      while (true)
+      {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+        listener.Stop();
+        if (port < 65000) return port;
+      }
+    }
+  }
+
+  /// <summary>A client of the event server: sends one JSON object, reads JSON objects back.</summary>
+  public sealed class EventClient : IDisposable
+  {
+    private readonly TcpClient _tcp;
+    private readonly Stream _stream;
+
+    public EventClient(int port)
+    {
+      _tcp = new TcpClient("localhost", port);
+      _stream = _tcp.GetStream();
+      _stream.ReadTimeout = 5000;
+    }
+
+    public string Send(string json)
+    {
+      var bytes = Encoding.UTF8.GetBytes(json);
+      _stream.Write(bytes, 0, bytes.Length);
+      return Read();
+    }
+
+    public string Authorize(string user, string password)
+    {
+      return Send("{\"Basic\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)) + "\"}");
+    }
+
+    /// <returns>the next JSON object the server sends; null when it closes the connection or sends nothing in time</returns>
+    public string Read(int timeoutMs = 5000)
+    {
+      _stream.ReadTimeout = timeoutMs;
+      var text = new StringBuilder();
+      var depth = 0;
+      try
+      {
+        while (true)
+        {
+          var b = _stream.ReadByte();
+          if (b < 0) return null;
+          text.Append((char) b);
+          if (b == '{') depth++;
+          if (b == '}' && --depth == 0) return text.ToString();
+        }
+      }
+      catch (IOException)
+      {
+        return null;
+      }
+    }
+
+    public void Dispose()
+    {
+      _tcp.Close();
+    }
+  }
+}

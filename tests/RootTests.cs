@@ -1,0 +1,31 @@
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Calrotor.MobileBridge.WebService.Tests
+{
+  public class RootTests
+  {
+    [Fact]
+    public void ServerInformationAndFeaturesAnswerOverHttp()
+    {
+      using (var farm = new Farm().StartWeb().StartEvents())
+      using (var client = farm.Client())
+      {
+        var info = client.GetStringAsync("/").Result;
+        Assert.Contains("\"ApiVersion\":9", info);
+        Assert.Contains("\"EventsPort\":" + (farm.Port + 1), info);
+        Assert.Contains("\"FarmId\":4711", info);
+        Assert.Contains("\"VendorType\":\"Calrotor\"", info);
+        Assert.Contains("\"Licensed\":false", info);
+        Assert.Contains("\"StatusCode\":200", info);
+        Assert.Contains("\"CamerasLink\":\"\\/cameras\"", info);
+        Assert.Contains("\"PlatesLink\":\"\\/plates\"", info);
+        Assert.Equal("true", client.GetStringAsync("/isSupported/rtsp").Result);
+        Assert.Equal("false", client.GetStringAsync("/isSupported/nothing").Result);
+        using (var events = new TcpClient("localhost", farm.Port + 1))
+          Assert.True(events.Connected);
+      }
+    }
+  }
+}
