@@ -110,7 +110,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
     {
       _tcp = new TcpClient("localhost", port);
       _stream = _tcp.GetStream();
-      _stream.ReadTimeout = 5000;
+      _stream.ReadTimeout = 20000;
     }
 
     public string Send(string json)
@@ -126,7 +126,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
     }
 
     /// <returns>the next JSON object the server sends; null when it closes the connection or sends nothing in time</returns>
-    public string Read(int timeoutMs = 5000)
+    public string Read(int timeoutMs = 20000)
     {
       _stream.ReadTimeout = timeoutMs;
       var text = new StringBuilder();

@@ -45,7 +45,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer {
             }
         }
 
-        public string User          { get { return _auth.User; } }
+        public string User          { get { return _auth == null ? string.Empty : _auth.User; } }
 
         public void Close() {
             _client.Close();

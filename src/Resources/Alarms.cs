@@ -178,6 +178,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             WithAlarm(year, month, day, id, alarm =>
                 {
                     alarm.EnsureHasAcknowledgeAlarmRight();
+                    alarm.Viewed = true;
                     SetStatusCode(HttpStatusCode.Accepted);
                 });
         }
