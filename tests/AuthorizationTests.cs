@@ -6,8 +6,16 @@ using Xunit;
 
 namespace Calrotor.MobileBridge.WebService.Tests
 {
+  [Collection("farm")]
   public class AuthorizationTests
   {
+    private readonly Farm _shared;
+
+    public AuthorizationTests(SharedFarm shared)
+    {
+      _shared = shared.Farm;
+    }
+
     private static bool HasRight(string claimType, string resource, string right)
     {
       return ExtensionsHelper.HasClaim(resource, claim => claim.Right == CustomClaims.RightsNamespace + right, claimType);
@@ -90,7 +98,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
     [Fact]
     public void TheEventServerAuthorizesUsersOfTheFarm()
     {
-      using (var farm = new Farm().StartEvents())
+      var farm = _shared;
       {
         using (var client = farm.ConnectEvents())
         {

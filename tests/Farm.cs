@@ -9,6 +9,7 @@ using Calrotor.MobileBridge.CalrotorAdapter;
 using Calrotor.MobileBridge.ServerAdapter;
 using Calrotor.MobileBridge.Stubs;
 using Calrotor.MobileBridge.WebService.Authorization;
+using Xunit;
 
 namespace Calrotor.MobileBridge.WebService.Tests
 {
@@ -25,6 +26,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
 
     private IServiceActivator _activator;
     private EventServer.EventServer _eventServer;
+    private EventServer.EventServer _licensedEventServer;
 
     static Farm()
     {
@@ -35,6 +37,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
     {
       Container = new ServerDependencyContainer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "farm.xml"), readsFile);
       Port = FreePort();
+      LicensedEventsPort = FreePort();
       BaseUri = new Uri(string.Format("http://localhost:{0}/", Port));
       Factory = new ServiceActivatorFactory(BaseUri, Container, new ISubscriptionHandler[] { Push }, null, "192.0.2.10", new VideoProxy(Port + 2)) { MaximumNumberOfResults = 3 };
     }
@@ -43,6 +46,9 @@ namespace Calrotor.MobileBridge.WebService.Tests
     public ServiceActivatorFactory Factory { get; private set; }
     public PushNotificationService Push = new PushNotificationService("push");
     public int Port { get; private set; }
+
+    /// <summary>A second event server, whose manager is behind a licence that grants.</summary>
+    public int LicensedEventsPort { get; private set; }
     public Uri BaseUri { get; private set; }
 
     /// <summary>A manager over the program's container, but behind a licence that grants.</summary>
@@ -60,12 +66,19 @@ namespace Calrotor.MobileBridge.WebService.Tests
       return this;
     }
 
-    /// <summary>The event server as the start builds it, with the given manager (the program's own by default).</summary>
-    public Farm StartEvents(AuthorizationManager manager = null)
+    /// <summary>The event server as the start builds it, on base port + 1 with the program's own manager.</summary>
+    public Farm StartEvents()
     {
-      _eventServer = new EventServer.EventServer(Port + 1, Factory.Authenticator, manager ?? Factory.CreateAuthorizationManager(), Container, Factory.SSL, null);
-      _eventServer.Start();
+      _eventServer = StartEvents(Port + 1, Factory.CreateAuthorizationManager());
+      _licensedEventServer = StartEvents(LicensedEventsPort, LicensedManager());
       return this;
+    }
+
+    private EventServer.EventServer StartEvents(int port, AuthorizationManager manager)
+    {
+      var server = new EventServer.EventServer(port, Factory.Authenticator, manager, Container, Factory.SSL, null);
+      server.Start();
+      return server;
     }
 
     public HttpClient Client()
@@ -75,14 +88,15 @@ namespace Calrotor.MobileBridge.WebService.Tests
       return client;
     }
 
-    public EventClient ConnectEvents()
+    public EventClient ConnectEvents(bool licensed = false)
     {
-      return new EventClient(Port + 1);
+      return new EventClient(licensed ? LicensedEventsPort : Port + 1);
     }
 
     public void Dispose()
     {
       if (_eventServer != null) _eventServer.Stop();
+      if (_licensedEventServer != null) _licensedEventServer.Stop();
       if (_activator != null) _activator.Stop();
       AuthorizationManager.ClearUser();
     }
@@ -97,6 +111,25 @@ namespace Calrotor.MobileBridge.WebService.Tests
         listener.Stop();
         if (port < 65000) return port;
       }
+    }
+  }
+
+  /// <summary>
+  /// One farm, web and event servers started, for every test: Mono's System.Web, once it has served
+  /// (HttpUtility), hides the program's appSettings, which each EventServer reads when it is built.
+  /// </summary>
+  [CollectionDefinition("farm")]
+  public class FarmCollection : ICollectionFixture<SharedFarm>
+  {
+  }
+
+  public sealed class SharedFarm : IDisposable
+  {
+    public readonly Farm Farm = new Farm().StartWeb().StartEvents();
+
+    public void Dispose()
+    {
+      Farm.Dispose();
     }
   }
 

@@ -4,12 +4,20 @@ using Xunit;
 
 namespace Calrotor.MobileBridge.WebService.Tests
 {
+  [Collection("farm")]
   public class RootTests
   {
+    private readonly Farm _farm;
+
+    public RootTests(SharedFarm shared)
+    {
+      _farm = shared.Farm;
+    }
+
     [Fact]
     public void ServerInformationAndFeaturesAnswerOverHttp()
     {
-      using (var farm = new Farm().StartWeb().StartEvents())
+      var farm = _farm;
       using (var client = farm.Client())
       {
         var info = client.GetStringAsync("/").Result;
