@@ -125,11 +125,14 @@ namespace Calrotor.MobileBridge.WebService.Tests
 
   public sealed class SharedFarm : IDisposable
   {
-    public readonly Farm Farm = new Farm().StartWeb().StartEvents();
+    public static readonly string ReadsFile = Path.Combine(Path.GetTempPath(), "plate-reads-" + Guid.NewGuid().ToString("N") + ".txt");
+
+    public readonly Farm Farm = new Farm(ReadsFile).StartWeb().StartEvents();
 
     public void Dispose()
     {
       Farm.Dispose();
+      File.Delete(ReadsFile);
     }
   }
 
