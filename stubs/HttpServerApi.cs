@@ -23,7 +23,9 @@ namespace Calrotor
     {
       var store = new X509Store(storeName, StoreLocation.LocalMachine);
       store.Open(OpenFlags.ReadOnly);
-      var found = store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
+      var found = string.IsNullOrEmpty(certThumbprint)
+        ? new X509Certificate2Collection()
+        : store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
       store.Close();
       if (found.Count == 0 || !found[0].HasPrivateKey)
         throw new UnauthorizedAccessException(string.Format("No certificate with its key has thumbprint {0}", certThumbprint));

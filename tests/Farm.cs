@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Calrotor.MobileBridge.CalrotorAdapter;
@@ -33,19 +36,22 @@ namespace Calrotor.MobileBridge.WebService.Tests
       ThreadPool.SetMinThreads(64, 64);
     }
 
-    public Farm(string readsFile = null)
+    /// <param name="certThumbprint">a certificate of the LocalMachine My store: the farm then serves https and TLS</param>
+    public Farm(string readsFile = null, string certThumbprint = null)
     {
+      CertThumbprint = certThumbprint;
       Container = new ServerDependencyContainer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "farm.xml"), readsFile);
       Port = FreePort();
       LicensedEventsPort = FreePort();
-      BaseUri = new Uri(string.Format("http://localhost:{0}/", Port));
-      Factory = new ServiceActivatorFactory(BaseUri, Container, new ISubscriptionHandler[] { Push }, null, "192.0.2.10", new VideoProxy(Port + 2)) { MaximumNumberOfResults = 3 };
+      BaseUri = new Uri(string.Format("{0}://localhost:{1}/", certThumbprint == null ? "http" : "https", Port));
+      Factory = new ServiceActivatorFactory(BaseUri, Container, new ISubscriptionHandler[] { Push }, certThumbprint, "192.0.2.10", new VideoProxy(Port + 2)) { MaximumNumberOfResults = 3 };
     }
 
     public ServerDependencyContainer Container { get; private set; }
     public ServiceActivatorFactory Factory { get; private set; }
     public PushNotificationService Push = new PushNotificationService("push");
     public int Port { get; private set; }
+    public string CertThumbprint { get; private set; }
 
     /// <summary>A second event server, whose manager is behind a licence that grants.</summary>
     public int LicensedEventsPort { get; private set; }
@@ -76,21 +82,23 @@ namespace Calrotor.MobileBridge.WebService.Tests
 
     private EventServer.EventServer StartEvents(int port, AuthorizationManager manager)
     {
-      var server = new EventServer.EventServer(port, Factory.Authenticator, manager, Container, Factory.SSL, null);
+      var server = new EventServer.EventServer(port, Factory.Authenticator, manager, Container, Factory.SSL, CertThumbprint);
       server.Start();
       return server;
     }
 
     public HttpClient Client()
     {
-      var client = new HttpClient { BaseAddress = BaseUri, Timeout = TimeSpan.FromSeconds(30) };
+      // the test certificate is self-signed
+      var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => true };
+      var client = new HttpClient(handler) { BaseAddress = BaseUri, Timeout = TimeSpan.FromSeconds(30) };
       client.DefaultRequestHeaders.UserAgent.ParseAdd("TestAgent");
       return client;
     }
 
     public EventClient ConnectEvents(bool licensed = false)
     {
-      return new EventClient(licensed ? LicensedEventsPort : Port + 1);
+      return new EventClient(licensed ? LicensedEventsPort : Port + 1, Factory.SSL);
     }
 
     public void Dispose()
@@ -128,10 +136,34 @@ namespace Calrotor.MobileBridge.WebService.Tests
     public static readonly string ReadsFile = Path.Combine(Path.GetTempPath(), "plate-reads-" + Guid.NewGuid().ToString("N") + ".txt");
 
     public readonly Farm Farm = new Farm(ReadsFile).StartWeb().StartEvents();
+    public readonly Farm Tls = new Farm(null, ImportTestCertificate()).StartWeb().StartEvents();
+
+    /// <summary>Puts the test certificate (localhost.pfx, a self-signed one) and its key into Mono's LocalMachine My store.</summary>
+    private static string ImportTestCertificate()
+    {
+      var pfx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx");
+      var certificate = new X509Certificate2(pfx, "test");
+      var cer = Path.ChangeExtension(Path.GetTempFileName(), ".cer");
+      File.WriteAllBytes(cer, certificate.RawData);
+      Certmgr("-importKey -c -m -p test My \"" + pfx + "\"");
+      Certmgr("-add -c -m My \"" + cer + "\"");
+      File.Delete(cer);
+      return certificate.Thumbprint;
+    }
+
+    private static void Certmgr(string arguments)
+    {
+      using (var process = Process.Start(new ProcessStartInfo("certmgr", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+      {
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+      }
+    }
 
     public void Dispose()
     {
       Farm.Dispose();
+      Tls.Dispose();
       File.Delete(ReadsFile);
     }
   }
@@ -140,12 +172,18 @@ namespace Calrotor.MobileBridge.WebService.Tests
   public sealed class EventClient : IDisposable
   {
     private readonly TcpClient _tcp;
-    private readonly Stream _stream;
+    private Stream _stream;
 
-    public EventClient(int port)
+    public EventClient(int port, bool tls)
     {
       _tcp = new TcpClient("localhost", port);
       _stream = _tcp.GetStream();
+      if (tls)
+      {
+        var ssl = new SslStream(_stream, false, (sender, certificate, chain, errors) => true);
+        ssl.AuthenticateAsClient("localhost");
+        _stream = ssl;
+      }
       _stream.ReadTimeout = 20000;
     }
 
