@@ -20,24 +20,16 @@ namespace Calrotor.MobileBridge.WebService.Tests
       _farm = shared.Farm;
     }
 
-    private static EventClient Subscribed(Farm farm, string user, string password, string type, string ids)
-    {
-      var client = farm.ConnectEvents(true);
-      Assert.Contains("\"ResponseCode\":200", client.Authorize(user, password));
-      Assert.Contains("\"ResponseCode\":200", client.Send("{\"Command\":\"Subscribe\",\"Type\":\"" + type + "\",\"IDs\":\"" + ids + "\"}"));
-      return client;
-    }
-
     [Fact]
     public void ATriggeredAlarmIsPushedToSubscribersWhoMayViewIt()
     {
       var farm = _farm;
       using (var client = farm.Client())
       using (var unauthorized = farm.ConnectEvents(true))
-      using (var byCamera = Subscribed(farm, Farm.Guard, "guard-pw", "Camera", Farm.Entrance))
-      using (var byRule = Subscribed(farm, Farm.Chief, "chief-pw", "Rule", "7"))
-      using (var otherCamera = Subscribed(farm, Farm.Chief, "chief-pw", "Camera", Farm.Parking))
-      using (var withoutRights = Subscribed(farm, Farm.NoRights, "none-pw", "Camera", Farm.Entrance))
+      using (var byCamera = farm.Subscribed(Farm.Guard, "guard-pw", "Camera", Farm.Entrance))
+      using (var byRule = farm.Subscribed(Farm.Chief, "chief-pw", "Rule", "7"))
+      using (var otherCamera = farm.Subscribed(Farm.Chief, "chief-pw", "Camera", Farm.Parking))
+      using (var withoutRights = farm.Subscribed(Farm.NoRights, "none-pw", "Camera", Farm.Entrance))
       {
         var trigger = client.PutAsync("/alarms/1/7/Door/forced/trigger", new StringContent("null", Encoding.UTF8, "text/plain")).Result;
         Assert.Equal(HttpStatusCode.OK, trigger.StatusCode);

@@ -101,6 +101,15 @@ namespace Calrotor.MobileBridge.WebService.Tests
       return new EventClient(licensed ? LicensedEventsPort : Port + 1, Factory.SSL);
     }
 
+    /// <summary>A client of the licensed event server, authorized and subscribed.</summary>
+    public EventClient Subscribed(string user, string password, string type, string ids)
+    {
+      var client = ConnectEvents(true);
+      Assert.Contains("\"ResponseCode\":200", client.Authorize(user, password));
+      Assert.Contains("\"ResponseCode\":200", client.Send("{\"Command\":\"Subscribe\",\"Type\":\"" + type + "\",\"IDs\":\"" + ids + "\"}"));
+      return client;
+    }
+
     public void Dispose()
     {
       if (_eventServer != null) _eventServer.Stop();

@@ -58,10 +58,10 @@ namespace Calrotor.MobileBridge.WebService.Tests
     [Fact]
     public void ANewReadIsPushedToSubscribersWhoMayViewThePlateLog()
     {
-      using (var byRule = ConnectAndSubscribe(Farm.Chief, "chief-pw", "Rule", "LPR"))
-      using (var byCamera = ConnectAndSubscribe(Farm.Chief, "chief-pw", "Camera", Farm.Entrance))
-      using (var otherCamera = ConnectAndSubscribe(Farm.Chief, "chief-pw", "Camera", Farm.Parking))
-      using (var withoutRight = ConnectAndSubscribe(Farm.Guard, "guard-pw", "Rule", "LPR"))
+      using (var byRule = _farm.Subscribed(Farm.Chief, "chief-pw", "Rule", "LPR"))
+      using (var byCamera = _farm.Subscribed(Farm.Chief, "chief-pw", "Camera", Farm.Entrance))
+      using (var otherCamera = _farm.Subscribed(Farm.Chief, "chief-pw", "Camera", Farm.Parking))
+      using (var withoutRight = _farm.Subscribed(Farm.Guard, "guard-pw", "Rule", "LPR"))
       {
         File.AppendAllText(SharedFarm.ReadsFile, Read(1, "PUSH777", DateTimeOffset.Now));
 
@@ -71,14 +71,6 @@ namespace Calrotor.MobileBridge.WebService.Tests
         Assert.Null(withoutRight.Read(500));
         Assert.Contains(_farm.Container.PlateRepository.FindAllOn(DateTime.Today), read => read.Plate.PlateNumber == "PUSH777");
       }
-    }
-
-    private EventClient ConnectAndSubscribe(string user, string password, string type, string ids)
-    {
-      var client = _farm.ConnectEvents(true);
-      Assert.Contains("\"ResponseCode\":200", client.Authorize(user, password));
-      Assert.Contains("\"ResponseCode\":200", client.Send("{\"Command\":\"Subscribe\",\"Type\":\"" + type + "\",\"IDs\":\"" + ids + "\"}"));
-      return client;
     }
 
     [Fact]
