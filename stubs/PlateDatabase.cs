@@ -229,11 +229,13 @@ namespace Calrotor.MobileBridge.LPR
     private PlateRead Parse(string line)
     {
       var fields = line.Split(';');
+      var cameraId = int.Parse(fields[0]);
+      _database.CameraIdToGuid((uint) cameraId); // throws for an unknown camera, whose read is skipped
       var time = fields[4].FromRFC3339();
       var region = _database.GetPlateRegions().FirstOrDefault(r => r.Name == fields[2]);
       return new PlateRead
       {
-        CameraId = int.Parse(fields[0]),
+        CameraId = cameraId,
         Plate = new LicensePlate { PlateNumber = fields[1], PlateType = region == null ? 0 : region.Id },
         Region = fields[2],
         Confidence = int.Parse(fields[3]),

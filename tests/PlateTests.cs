@@ -35,7 +35,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
     {
       var file = Path.GetTempFileName();
       var now = DateTimeOffset.Now;
-      File.WriteAllText(file, Read(1, "AA111", now.AddMinutes(-3)) + Read(2, "BB222", now.AddMinutes(-1)) + "not a read\n"
+      File.WriteAllText(file, Read(1, "AA111", now.AddMinutes(-3)) + Read(2, "BB222", now.AddMinutes(-1)) + "not a read\n" + Read(9, "NOCAMERA", now)
         + Read(1, "CC333", now.AddMinutes(-2)) + Read(1, "DD444", now.AddDays(-1)) + Read(1, "EE555", now.AddMinutes(-4)));
       try
       {
