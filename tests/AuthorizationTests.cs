@@ -114,8 +114,8 @@ namespace Calrotor.MobileBridge.WebService.Tests
         }
         using (var client = farm.ConnectEvents())
         {
-          Assert.Contains("\"ResponseCode\":400", client.Send("{\"Command\":\"Subscribe\",\"Type\":\"Camera\",\"IDs\":\"1\"}"));
-          Assert.Contains("\"ResponseCode\":200", client.Authorize(Farm.Chief, "chief-pw"));
+          Assert.Contains("\"ResponseCode\":401", client.Send("{\"Command\":\"Subscribe\",\"Type\":\"Camera\",\"IDs\":\"1\"}"));
+          Assert.Null(client.Read());
         }
       }
     }

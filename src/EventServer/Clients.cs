@@ -121,7 +121,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer {
 
         protected void ProcessAuthCommand(Stream stream) {
             var auth        = Serializers.AuthReqSerializer.ReadObject(stream) as AuthReq;
-            if (auth == null || string.IsNullOrEmpty(auth.Basic)) {
+            if (auth == null) {
                 this.WriteResponse(400, "Must send authorization");
                 return;
             }

@@ -86,6 +86,9 @@ namespace Calrotor.MobileBridge.WebService.EventServer
       {
         foreach (var client in _clients)
         {
+          if (string.IsNullOrEmpty(client.User))
+            continue;
+
           try
           {
             AuthorizationManager.UseUser(client.User);
@@ -108,6 +111,9 @@ namespace Calrotor.MobileBridge.WebService.EventServer
       {
         foreach (var client in _clients)
         {
+          if (string.IsNullOrEmpty(client.User))
+            continue;
+
           try
           {
             AuthorizationManager.UseUser(client.User);
