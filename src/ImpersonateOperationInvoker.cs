@@ -41,7 +41,7 @@ namespace Calrotor.MobileBridge.WebService {
 
         /// <summary>
         /// There is no finally here because the call is still running; the session is cleared in
-        /// InvokeEnd.
+        /// InvokeEnd, or here when the call fails to begin.
         /// </summary>
         public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) {
 
@@ -49,6 +49,7 @@ namespace Calrotor.MobileBridge.WebService {
                 return _innerOperationInvoker.InvokeBegin(instance, inputs, callback, state);
             }
             catch (Exception exc) { 
+                _sessionContextAccessor.ClearSession();
                 ReportException(exc); 
                 throw;
             }

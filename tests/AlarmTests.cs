@@ -25,12 +25,15 @@ namespace Calrotor.MobileBridge.WebService.Tests
     {
       var farm = _farm;
       using (var client = farm.Client())
+      using (var stranger = new HttpClient { BaseAddress = farm.BaseUri })
       using (var unauthorized = farm.ConnectEvents(true))
       using (var byCamera = farm.Subscribed(Farm.Guard, "guard-pw", "Camera", Farm.Entrance))
       using (var byRule = farm.Subscribed(Farm.Chief, "chief-pw", "Rule", "7"))
       using (var otherCamera = farm.Subscribed(Farm.Chief, "chief-pw", "Camera", Farm.Parking))
       using (var withoutRights = farm.Subscribed(Farm.NoRights, "none-pw", "Camera", Farm.Entrance))
       {
+        stranger.DefaultRequestHeaders.UserAgent.ParseAdd("Stranger/1.0");
+        stranger.PutAsync("/alarms/1/7/Stranger/here/trigger", new StringContent("null", Encoding.UTF8, "text/plain")).Wait();
         var trigger = client.PutAsync("/alarms/1/7/Door/forced/trigger", new StringContent("null", Encoding.UTF8, "text/plain")).Result;
         Assert.Equal(HttpStatusCode.OK, trigger.StatusCode);
 
@@ -42,6 +45,7 @@ namespace Calrotor.MobileBridge.WebService.Tests
         Assert.Null(otherCamera.Read(1000));
         Assert.Null(withoutRights.Read(1000));
 
+        Assert.DoesNotContain(farm.Container.AlarmRepository.FindAllOn(DateTime.Today), a => a.Name == "Stranger here");
         var alarm = farm.Container.AlarmRepository.FindAllOn(DateTime.Today).Single(a => a.Name == "Door forced");
         Assert.Equal(7, alarm.PolicyId);
         using (var thumbnail = alarm.Thumbnail)

@@ -158,6 +158,10 @@ namespace Calrotor.MobileBridge.WebService.Tests
         stranger.DefaultRequestHeaders.UserAgent.ParseAdd("Stranger/1.0");
         Assert.Equal("[]", stranger.GetStringAsync("/carousels/").Result);
         Assert.Equal("[]", stranger.GetStringAsync("/views/").Result);
+        stranger.PutAsync("/thinClients/tc-2/viewChanged", new StringContent("null", Encoding.UTF8, "text/plain")).Wait();
+        stranger.PutAsync("/thinClients/tc-2/connectionStatus", new StringContent("true", Encoding.UTF8, "text/plain")).Wait();
+        Assert.Equal(1, ((FarmThinClients) _farm.Container.ThinClientUpdater).UpdateCount("tc-2"));
+        Assert.Null(((FarmThinClients) _farm.Container.ThinClientUpdater).IsConnected("tc-2"));
       }
     }
 

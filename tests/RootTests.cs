@@ -34,6 +34,8 @@ namespace Calrotor.MobileBridge.WebService.Tests
         using (var events = new TcpClient("localhost", farm.Port + 1))
           Assert.True(events.Connected);
       }
+      using (var withoutAgent = new System.Net.Http.HttpClient { BaseAddress = farm.BaseUri })
+        Assert.Contains("\"StatusCode\":401", withoutAgent.GetStringAsync("/").Result);
     }
   }
 }

@@ -20,6 +20,9 @@ namespace Calrotor.MobileBridge.WebService.Tests
         Assert.Contains("\"ApiVersion\":9", client.GetStringAsync("/").Result);
       using (var events = _farm.ConnectEvents())
         Assert.Contains("\"ResponseCode\":200", events.Authorize(Farm.Chief, "chief-pw"));
+      using (var legacy = new System.Net.Sockets.TcpClient("localhost", _farm.Port + 1))
+      using (var ssl = new System.Net.Security.SslStream(legacy.GetStream(), false, (sender, certificate, chain, errors) => true))
+        Assert.ThrowsAny<System.Exception>(() => ssl.AuthenticateAsClient("localhost", null, System.Security.Authentication.SslProtocols.Tls, false));
     }
 
     [Fact]

@@ -41,9 +41,10 @@ namespace Calrotor.MobileBridge.WebService.Authorization
           results.Add(CustomClaims.CreateAcknowledgeAlarmClaim());
         }
 
-        if (!_resolver.CanCommentOnAlarm(identity, camera)) break;
-        results.Add(CustomClaims.CreateCommentOnAlarmClaim());
-        return;
+        if (_resolver.CanCommentOnAlarm(identity, camera))
+        {
+          results.Add(CustomClaims.CreateCommentOnAlarmClaim());
+        }
       }
     }
   }

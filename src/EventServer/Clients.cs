@@ -39,7 +39,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer {
                 store.Open(OpenFlags.MaxAllowed);
                 var cert                 = store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
                 this._client             = sslStream;
-                sslStream.BeginAuthenticateAsServer(cert[0], false, SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Default, false, this.CertificateExchanged, null);
+                sslStream.BeginAuthenticateAsServer(cert[0], false, SslProtocols.Tls11 | SslProtocols.Tls12, false, this.CertificateExchanged, null);
             } else {
                 this.BeginRead();
             }

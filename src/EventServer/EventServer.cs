@@ -41,6 +41,8 @@ namespace Calrotor.MobileBridge.WebService.EventServer
     private TcpListener _listener;
     private List<ClientState> _clients;
     private Timer _restartListenerTimer;
+    private readonly object _startStopLock = new object();
+    private ServerDependencyContainer _container;
 
     #endregion
 
@@ -57,7 +59,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
 
       _restartListenerTimer = new Timer(RestartListener, null, RESTART_LISTENER_TIMEOUT_MS, -1);
 
-      var container = dependencyContainer as ServerDependencyContainer;
+      var container = _container = dependencyContainer as ServerDependencyContainer;
       if (container != null)
       {
         container.AlarmNotifier.AlarmAdded += AlarmNotifier_AlarmAdded;
@@ -68,15 +70,18 @@ namespace Calrotor.MobileBridge.WebService.EventServer
 
     private void RestartListener(object o)
     {
-      if (RESTART_TCP_LISTENER_IF_IDLE)
+      lock (_startStopLock)
       {
-        AILog.Log(LogLevels.MB_STATUS,
-          string.Format("Restarting TCP Listener since it's been idle for {0} minutes",
-            ConfigurationManager.AppSettings["RESTART_LISTENER_TIMEOUT_MINUTES"]));
-        Stop();
-        Thread.Sleep(500);
-        Start();
-        RestartTCPListenerTimer();
+        if (RESTART_TCP_LISTENER_IF_IDLE && _active)
+        {
+          AILog.Log(LogLevels.MB_STATUS,
+            string.Format("Restarting TCP Listener since it's been idle for {0} minutes",
+              ConfigurationManager.AppSettings["RESTART_LISTENER_TIMEOUT_MINUTES"]));
+          Stop();
+          Thread.Sleep(500);
+          Start();
+          RestartTCPListenerTimer();
+        }
       }
     }
 
@@ -132,25 +137,32 @@ namespace Calrotor.MobileBridge.WebService.EventServer
 
     public void Start()
     {
-      if (!_active)
+      lock (_startStopLock)
       {
-        _active = true;
-        _listener.Start();
-        BeginAcceptClient();
+        if (!_active)
+        {
+          _active = true;
+          _listener.Start();
+          BeginAcceptClient();
+          RestartTCPListenerTimer();
+        }
       }
     }
 
     public void Stop()
     {
-      if (_active)
+      lock (_startStopLock)
       {
-        _active = false;
-        _listener.Stop();
-        lock (_clients)
+        if (_active)
         {
-          foreach (var client in _clients)
-            client.Close();
-          _clients.Clear();
+          _active = false;
+          _listener.Stop();
+          lock (_clients)
+          {
+            foreach (var client in _clients)
+              client.Close();
+            _clients.Clear();
+          }
         }
       }
     }
@@ -213,6 +225,15 @@ namespace Calrotor.MobileBridge.WebService.EventServer
 
     protected virtual void Dispose(bool disposing)
     {
+      if (disposing)
+      {
+        Stop();
+        if (_container != null)
+        {
+          _container.AlarmNotifier.AlarmAdded -= AlarmNotifier_AlarmAdded;
+          _container.PlateNotifier.LicensePlateDetected -= AlarmNotifier_LicensePlateDetected;
+        }
+      }
       if (disposing && _restartListenerTimer != null)
       {
         _restartListenerTimer.Dispose();

@@ -187,6 +187,8 @@ namespace Calrotor.MobileBridge.WebService.Resources
         [WebInvoke(Method = "PUT", UriTemplate = "{cameraId}/{policyId}/{alarmText1}/{alarmText2}/trigger", BodyStyle = WebMessageBodyStyle.Bare)]
         public void TriggerAlarm(string cameraId, string policyId, string alarmText1, string alarmText2)
         {
+            if (!Root.IsAuthorizedClient) return;
+
             _alarmRepository.TriggerAlarm(int.Parse(cameraId), int.Parse(policyId), alarmText1, alarmText2);
         }
 

@@ -137,10 +137,12 @@ namespace Calrotor.MobileBridge.WebService.Resources {
         public Stream GetLiveImage(string id) {
             DateTimeOffset timestamp;
             try {
-                using (var image = GetCamera(id).GetLiveImage(out timestamp, false)) {
+                var camera = GetCamera(id);
+                camera.EnsureHasLiveFootageRight();
+                using (var image = camera.GetLiveImage(out timestamp, false)) {
                     return ImageToJpegStream(image, timestamp);
                 }
-            } catch (Exception e) {
+            } catch (Exception e) when (!(e is WebFaultException)) {
                 throw new WebFaultException<string>(e.Message, HttpStatusCode.NotFound);
             }
         }

@@ -35,7 +35,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
             var response = context.OutgoingResponse;
             response.StatusCode = HttpStatusCode.TemporaryRedirect;
             response.Location = ItemsOnDate(today) + query;
-            response.Headers[HttpResponseHeader.Expires] = tomorrow.ToString("r");
+            response.Headers[HttpResponseHeader.Expires] = tomorrow.ToUniversalTime().ToString("r");
         }
         protected abstract string ItemsOnDate(DateTime date);
 

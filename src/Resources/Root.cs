@@ -131,6 +131,8 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 if (WebOperationContext.Current == null)
                     return true;
                 string userAgent = WebOperationContext.Current.IncomingRequest.UserAgent;
+                if (userAgent == null)
+                    return false;
                 if (userAgent == "TestAgent")
                     return true;
 
@@ -149,11 +151,14 @@ namespace Calrotor.MobileBridge.WebService.Resources
         [WebGet(UriTemplate = "/")]
         public ServerInformation GetServerInformation()
         {
-            UpdateStatus();
-            serverInformation.UtcOffset = (int) (CurrentUtcOffset().TotalMinutes);
-            serverInformation.LocalTime = statusProvider.GetServerLocalTime();
-            AILog.Log(LogLevels.logTRACE,string.Format("GetServerInformation - UtcOffset:{0}", serverInformation.UtcOffset));
-            return serverInformation;
+            lock (serverInformationLock)
+            {
+                UpdateStatus();
+                serverInformation.UtcOffset = (int) (CurrentUtcOffset().TotalMinutes);
+                serverInformation.LocalTime = statusProvider.GetServerLocalTime();
+                AILog.Log(LogLevels.logTRACE,string.Format("GetServerInformation - UtcOffset:{0}", serverInformation.UtcOffset));
+                return serverInformation;
+            }
         }
 
         [OperationContract]
@@ -273,6 +278,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         #region fields
 
         ServerInformation serverInformation;
+        private readonly object serverInformationLock = new object();
         private readonly ILicense license;
         private readonly IStatusProvider statusProvider;
         private readonly string platesLink;

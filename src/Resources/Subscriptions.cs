@@ -55,6 +55,10 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 string subscriptionId = handler.Subscribe(clientId, user, events, data);
                 SetStatusAsCreated(subscriptionId);
             }
+            else
+            {
+                SetStatusAsBadRequest("Missing client id");
+            }
         }
 
         protected virtual void SetStatusAsBadRequest(string message)

@@ -29,6 +29,8 @@ namespace Calrotor.MobileBridge.WebService.Resources {
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{id}/connectionStatus")]
         public void ConnectionStatus(string id) {
+            if (!Root.IsAuthorizedClient) return;
+
             var body     = OperationContext.Current.RequestContext.RequestMessage.GetBody<byte[]>();
             bool status  = Convert.ToBoolean(Encoding.UTF8.GetString(body));
             _thinClientUpdater.SetThinClientConnectionStatus(id, status);
@@ -37,6 +39,8 @@ namespace Calrotor.MobileBridge.WebService.Resources {
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/{id}/viewChanged")]
         public void ViewChanged(string id) {
+            if (!Root.IsAuthorizedClient) return;
+
             _thinClientUpdater.NotifyThinClientUpdated(id);
         }
     }
