@@ -32,7 +32,7 @@ namespace Calrotor.MobileBridge.WebService
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
             // Without a start time the duration is measured from now, so it logs as about zero.
-            DateTime starTime = correlationState != null ? (DateTime)correlationState : DateTime.Now;
+            DateTime startTime = correlationState != null ? (DateTime)correlationState : DateTime.Now;
 
             HttpResponseMessageProperty response = reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty;
             // Replies without an HTTP response property are not logged.
@@ -49,7 +49,7 @@ namespace Calrotor.MobileBridge.WebService
             {
                 log.AppendFormat("\t{0}", response.StatusDescription);
             }
-            log.AppendFormat("\t{0}", DateTime.Now.Subtract(starTime)).AppendLine();
+            log.AppendFormat("\t{0}", DateTime.Now.Subtract(startTime)).AppendLine();
 
             Console.Error.Write(log.ToString());
         }

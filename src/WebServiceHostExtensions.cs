@@ -13,9 +13,9 @@ namespace Calrotor.MobileBridge.WebService
             host.Description.Behaviors.Add(behavior);
         }
 
-        public static void SetAuthorizationManager(this WebServiceHost host, ServiceAuthorizationManager authManger)
+        public static void SetAuthorizationManager(this WebServiceHost host, ServiceAuthorizationManager authManager)
         {
-            host.Authorization.ServiceAuthorizationManager = authManger;
+            host.Authorization.ServiceAuthorizationManager = authManager;
         }
 
         // WebServiceHost automatically reconfigures validator when credentials change, so we have to do it a little more indirectly

@@ -20,7 +20,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       _resolver = resolver;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       var claims = new List<Claim>();
       EvaluateClaims(identity, claims, _repository.GetAllCameras());

@@ -8,7 +8,7 @@ using System.Security.Principal;
 namespace Calrotor.MobileBridge.WebService.Authorization
 {
   /// <summary>
-  /// Adds the claims that EvaluteClaims finds for the caller's identity, unless the bridge is unlicensed
+  /// Adds the claims that EvaluateClaims finds for the caller's identity, unless the bridge is unlicensed
   /// (see BridgeLicensedPolicy, which is evaluated before the others).
   /// </summary>
   public abstract class AuthorizationPolicy : IAuthorizationPolicy
@@ -41,7 +41,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
 
       try
       {
-        evaluationContext.AddClaimSet(this, new DefaultClaimSet(Issuer, EvaluteClaims(identity)));
+        evaluationContext.AddClaimSet(this, new DefaultClaimSet(Issuer, EvaluateClaims(identity)));
       }
       finally
       {
@@ -52,7 +52,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       return true;
     }
 
-    protected abstract List<Claim> EvaluteClaims(IIdentity identity);
+    protected abstract List<Claim> EvaluateClaims(IIdentity identity);
 
     private static bool IsLicensed(EvaluationContext evaluationContext)
     {

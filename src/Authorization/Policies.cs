@@ -28,7 +28,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       return true;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       return new List<Claim>();
     }
@@ -48,7 +48,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       _resolver = resolver;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       return CustomClaims.Create(CustomClaims.FarmClaimType, string.Empty, _resolver.GetRights(identity, _farm)).ToList();
     }
@@ -68,7 +68,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       _resolver = resolver;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       return _repository.GetAllCameras()
         .SelectMany(camera => CustomClaims.Create(CustomClaims.CameraClaimType, camera.Id, _resolver.GetRights(identity, camera)))
@@ -90,7 +90,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       _resolver = resolver;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       return _repository.GetAllDigitalInputs().Cast<IDioAbstract>()
         .Concat(_repository.GetAllDigitalOutputs())
@@ -113,7 +113,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
       _resolver = resolver;
     }
 
-    protected override List<Claim> EvaluteClaims(IIdentity identity)
+    protected override List<Claim> EvaluateClaims(IIdentity identity)
     {
       return _repository.GetAllRules()
         .SelectMany(rule => CustomClaims.Create(CustomClaims.RuleClaimType, rule.Id, _resolver.GetRights(identity, rule)))

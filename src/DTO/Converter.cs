@@ -133,7 +133,7 @@ namespace Calrotor.MobileBridge.WebService.DTO
         Id = input.Id,
         DeviceId = input.DeviceId,
         Name = input.Name,
-        Link = ResourceUris.DigtialIO(input.Id ?? string.Empty),
+        Link = ResourceUris.DigitalIO(input.Id ?? string.Empty),
         Activated = input.Activated,
         Direction = "in",
         CanChange = false
@@ -147,7 +147,7 @@ namespace Calrotor.MobileBridge.WebService.DTO
         Id = output.Id,
         DeviceId = output.DeviceId,
         Name = output.Name,
-        Link = ResourceUris.DigtialIO(output.Id ?? string.Empty),
+        Link = ResourceUris.DigitalIO(output.Id ?? string.Empty),
         Activated = output.Activated,
         Direction = "out",
         CanChange = output.HasChangeOutputStateRight()

@@ -267,7 +267,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
                 .ReplaceInUrl("{ms}", time.ToString("fff"));
         }
 
-        public static string DigtialIO(string id)
+        public static string DigitalIO(string id)
         {
             return "/dios/{id}".ReplaceIdInUrl(id);
         }
