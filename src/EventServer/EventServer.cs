@@ -63,7 +63,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
       if (container != null)
       {
         container.AlarmNotifier.AlarmAdded += AlarmNotifier_AlarmAdded;
-        container.PlateNotifier.LicensePlateDetected += AlarmNotifier_LicensePlateDetected;
+        container.PlateNotifier.LicensePlateDetected += PlateNotifier_LicensePlateDetected;
         PlateRepository = container.PlateRepository;
       }
     }
@@ -110,7 +110,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
       }
     }
 
-    private void AlarmNotifier_LicensePlateDetected(object sender, LicensePlateInstanceEventArgs e)
+    private void PlateNotifier_LicensePlateDetected(object sender, LicensePlateInstanceEventArgs e)
     {
       lock (_clients)
       {
@@ -231,7 +231,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
         if (_container != null)
         {
           _container.AlarmNotifier.AlarmAdded -= AlarmNotifier_AlarmAdded;
-          _container.PlateNotifier.LicensePlateDetected -= AlarmNotifier_LicensePlateDetected;
+          _container.PlateNotifier.LicensePlateDetected -= PlateNotifier_LicensePlateDetected;
         }
       }
       if (disposing && _restartListenerTimer != null)

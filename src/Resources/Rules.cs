@@ -20,16 +20,16 @@ namespace Calrotor.MobileBridge.WebService.Resources
         ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class Rules
     {
-        private readonly IRuleRepository _RuleRepository;
+        private readonly IRuleRepository _ruleRepository;
 
-        public Rules(IRuleRepository RuleRepository)
+        public Rules(IRuleRepository ruleRepository)
         {
-            if (RuleRepository == null)
+            if (ruleRepository == null)
             {
-                throw new ArgumentNullException("RuleRepository");
+                throw new ArgumentNullException("ruleRepository");
             }
 
-            _RuleRepository = RuleRepository;
+            _ruleRepository = ruleRepository;
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         {
             try
             {
-                var dtosForRules = from rule in _RuleRepository.GetAllRules()
+                var dtosForRules = from rule in _ruleRepository.GetAllRules()
                     where rule.HasClaim()
                     select rule.ToDTO();
 
@@ -91,7 +91,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         {
             try
             {
-                var rule = _RuleRepository.GetRule(id);
+                var rule = _ruleRepository.GetRule(id);
 
                 if (rule.HasChangeRuleRight() == false)
                 {
