@@ -42,7 +42,7 @@ namespace Calrotor.MobileBridge.WebService
             }
 
             var log = new StringBuilder()
-                .AppendFormat("< {0}", response.StatusCode, response.StatusDescription);
+                .AppendFormat("< {0}", response.StatusCode);
 
             // The description is appended only when non-blank, so no empty tab field is written.
             if (!string.IsNullOrWhiteSpace(response.StatusDescription))

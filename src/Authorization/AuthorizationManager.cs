@@ -110,8 +110,7 @@ namespace Calrotor.MobileBridge.WebService.Authorization
 
         try
         {
-          string decodedString = Encoding.UTF8.GetString(Convert.FromBase64String(username));
-          username = decodedString;
+          username = Encoding.UTF8.GetString(Convert.FromBase64String(username));
         }
         catch { }
 

@@ -168,7 +168,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer {
         }
 
         protected void WriteResponse(int code, string str) {
-            var stream      = new MemoryStream(0x00);
+            var stream      = new MemoryStream();
             Serializers.ResponseSerializer.WriteObject(stream, new Response {
                 ResponseCode    = code,
                 Message         = str
@@ -177,13 +177,13 @@ namespace Calrotor.MobileBridge.WebService.EventServer {
         }
 
         protected void WriteAlarm(AlarmEventArgs e) {
-            var stream      = new MemoryStream(0x00);
+            var stream      = new MemoryStream();
             Serializers.AlarmSerializer.WriteObject(stream, e.Alarm.ToAlarmDTO());
             this.WriteToClient(stream.GetBuffer(), 0, (int)stream.Position);
         }
 
         protected void WritePlate(LicensePlateInstanceEventArgs e) {
-            var stream      = new MemoryStream(0x00);
+            var stream      = new MemoryStream();
             Serializers.PlateSerializer.WriteObject(stream, DTO.Converter.ToPlateDTO(e.Plate, _server.PlateRepository));
             WriteToClient(stream.GetBuffer(), 0, (int)stream.Position);
         }

@@ -17,7 +17,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         private readonly IAlarmRepository _alarmRepository;
 
         public Alarms(IAlarmRepository alarmRepository)
-            : this(alarmRepository, 500)
+            : this(alarmRepository, DefaultMaximumNumberOfResult)
         {
         }
 

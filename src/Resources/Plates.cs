@@ -16,7 +16,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         private readonly IPlateRepository _plateRepository;
 
         public Plates(IPlateRepository plateRepository)
-            : this(plateRepository, 500)
+            : this(plateRepository, DefaultMaximumNumberOfResult)
         {
         }
 
@@ -52,12 +52,11 @@ namespace Calrotor.MobileBridge.WebService.Resources
         {
             var platesOnDate = _plateRepository.FindAllOn(date.Date);
 
-            var r = platesOnDate
+            return platesOnDate
                 .OrderByDescending(plate => plate.StartTimestamp)
                 .Take(_maxResults)
                 .Select(plate => plate.ToPlateDTO(_plateRepository))
                 .ToArray();
-            return r;
         }
 
         [OperationContract]
