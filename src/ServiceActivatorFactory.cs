@@ -351,9 +351,9 @@ namespace Calrotor.MobileBridge.WebService
             System.Diagnostics.Trace.TraceError(message);
         }
 
-        public Calrotor.MobileBridge.WebService.Authorization.AuthorizationManager CreateAuthorizationManager()
+        public AuthorizationManager CreateAuthorizationManager()
         {
-            return new Calrotor.MobileBridge.WebService.Authorization.AuthorizationManager(_license, _farm, _farmClaimResolver, _cameraRepository, _cameraClaimResolver, _dioRepository, _dioClaimResolver, _ruleRepository, _ruleClaimResolver, _alarmClaimResolver, _sessionContextAccessor);
+            return new AuthorizationManager(_license, _farm, _farmClaimResolver, _cameraRepository, _cameraClaimResolver, _dioRepository, _dioClaimResolver, _ruleRepository, _ruleClaimResolver, _alarmClaimResolver, _sessionContextAccessor);
         }
     }
 

@@ -24,7 +24,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
 
         public Cameras(ICameraRepository cameraRepository, string hostIP) {
             if (cameraRepository == null) {
-                throw new System.ArgumentNullException(nameof(cameraRepository));
+                throw new ArgumentNullException(nameof(cameraRepository));
             }
             _cameraRepository = cameraRepository;
 

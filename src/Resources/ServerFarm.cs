@@ -15,7 +15,7 @@ namespace Calrotor.MobileBridge.WebService.Resources
         InstanceContextMode = InstanceContextMode.Single,
         ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class ServerFarm
-{
+    {
         private readonly ISecurityObject _farm;
 
         public ServerFarm(ISecurityObject farm)
@@ -32,8 +32,8 @@ namespace Calrotor.MobileBridge.WebService.Resources
         [WebGet(UriTemplate = ResourceUris.ServerFarmExportVideoRight)]
         public void EnsureVideoExportRight()
         {
-                _farm.EnsureHasExportVideoRight();
-                ResourceHelpers.SetStatusCode(HttpStatusCode.Accepted);
+            _farm.EnsureHasExportVideoRight();
+            ResourceHelpers.SetStatusCode(HttpStatusCode.Accepted);
         }
     }
 }

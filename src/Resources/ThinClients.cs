@@ -13,7 +13,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
 
         public ThinClients(IThinClientUpdater thinClientUpdater) {
             if (thinClientUpdater == null) {
-                throw new System.ArgumentNullException(nameof(thinClientUpdater));
+                throw new ArgumentNullException(nameof(thinClientUpdater));
             }
             this._thinClientUpdater = thinClientUpdater;
         }

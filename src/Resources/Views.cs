@@ -19,7 +19,7 @@ namespace Calrotor.MobileBridge.WebService.Resources {
 
         [OperationContract]
         [WebGet(UriTemplate = "")]
-        public DTO.ViewDTO[] GetAll()
+        public ViewDTO[] GetAll()
         {
             if (!Root.IsAuthorizedClient) return new ViewDTO[0];
 
