@@ -57,7 +57,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
       _listener = new TcpListener(IPAddress.Any, port);
       _clients = new List<ClientState>();
 
-      _restartListenerTimer = new Timer(RestartListener, null, RESTART_LISTENER_TIMEOUT_MS, -1);
+      _restartListenerTimer = new Timer(RestartListener, null, RESTART_LISTENER_TIMEOUT_MS, Timeout.Infinite);
 
       var container = _container = dependencyContainer as ServerDependencyContainer;
       if (container != null)
@@ -205,7 +205,7 @@ namespace Calrotor.MobileBridge.WebService.EventServer
 
     public void RestartTCPListenerTimer()
     {
-      _restartListenerTimer.Change(RESTART_LISTENER_TIMEOUT_MS, -1);
+      _restartListenerTimer.Change(RESTART_LISTENER_TIMEOUT_MS, Timeout.Infinite);
     }
 
     public void RemoveClient(ClientState client)
